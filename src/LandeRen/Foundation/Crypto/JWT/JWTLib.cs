@@ -242,7 +242,7 @@ namespace LandeRen.Foundation.Crypto.JWT
                 //Master Key
                 String keyAlias = null;
                 try {
-                    keyAlias = keys.Last((alias) => alias.CompareTo("MPK_NAME.99") < 0);
+                    keyAlias = keys.Last((alias) => alias.CompareTo(MPK_NAME + ".99") < 0);
                 } catch { keyAlias = null;  }
 
                 //If 'Master Key' exists in store
@@ -252,7 +252,7 @@ namespace LandeRen.Foundation.Crypto.JWT
                 keyAlias = null;
                 //Master Activation Key
                 try          {
-                    keyAlias = keys.Last((alias) => alias.CompareTo("MAK_NAME.99") < 0);
+                    keyAlias = keys.Last((alias) => alias.CompareTo(MAK_NAME + ".99") < 0);
                 } catch { keyAlias = null;  }
 
                 if (keyAlias != null && keyAlias.StartsWith(MAK_NAME))
@@ -280,7 +280,7 @@ namespace LandeRen.Foundation.Crypto.JWT
                 keyAlias = null;
 
                 try {
-                    keyAlias = keys.Last((alias) => alias.CompareTo("MEK_NAME.99") < 0);
+                    keyAlias = keys.Last((alias) => alias.CompareTo(MEK_NAME + ".99") < 0);
                 } catch { keyAlias = null;  }
 
                 if (keyAlias != null && keyAlias.StartsWith(MEK_NAME))
@@ -573,7 +573,7 @@ namespace LandeRen.Foundation.Crypto.JWT
 
             this.watchers.Add(watcher);
             watcher.Filter = "*.*";
-            watcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.LastWrite | NotifyFilters.LastAccess;
+            watcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.LastWrite;
             FileSystemEventHandler onChange = (s, e) =>
             {
                 this.LoadStore(path, loader);
@@ -923,12 +923,12 @@ namespace LandeRen.Foundation.Crypto.JWT
             }
 
             IDictionary<String, Object> headerDic = new Dictionary<String, Object>(){
-                { "alg", Jose.JWT.DefaultSettings.JwaHeaderValue(JweAlgorithm.DIR) },//we need direct because integrity check is unncessary
-                { "enc", Jose.JWT.DefaultSettings.JweHeaderValue(ENCRYPTION_METHOD) }, //always encrypt the serialized form.
+                { "alg", Headers.Jwa(JweAlgorithm.DIR) },//we need direct because integrity check is unncessary
+                { "enc", Headers.Jwe(ENCRYPTION_METHOD) }, //always encrypt the serialized form.
             }; 
 
             Dictionaries.Append(headerDic, header.CreateHeader());
-            headerDic["zip"] = Jose.JWT.DefaultSettings.CompressionHeader(JweCompression.DEF);//we want this token to be as small as possible, compress.
+            headerDic["zip"] = Headers.Zip(JweCompression.DEF);//we want this token to be as small as possible, compress.
             return(Compact.Serialize(Encoding.UTF8.GetBytes(Jose.JWT.DefaultSettings.JsonMapper.Serialize(headerDic))) + ".." + smallToken.jweParts);
         }
 
@@ -1222,7 +1222,7 @@ namespace LandeRen.Foundation.Crypto.JWT
         {
             try
             {
-                byte[] salt = (useNullSaltProvider ? (ISaltProvider) new NullSaltProvider() : this.ctx.SaltProvider).GetSalt(context, 8);
+                byte[] salt = (useNullSaltProvider ? (JWTSaltProvider) new NullSaltProvider() : this.ctx.SaltProvider).GetSalt(context, 8);
 
                 using (var crypt = new HMACSHA256())
                 {

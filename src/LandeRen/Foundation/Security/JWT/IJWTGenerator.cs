@@ -1,5 +1,5 @@
 using LandeRen.Foundation.Common;
-using LandeRen.Foundation.Crypto.JWT.KeyStore;
+using static LandeRen.Foundation.Crypto.JWT.KeyStore;
 using LandeRen.Foundation.Security.Auth.JWT;
 
 namespace LandeRen.Foundation.Security.JWT

@@ -1,4 +1,3 @@
-using LandeRen.Foundation.Security.KeyStore;
 using System;
 using System.Collections.Generic;
 

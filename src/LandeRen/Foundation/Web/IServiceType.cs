@@ -1,0 +1,7 @@
+namespace LandeRen.Foundation.Web
+{
+    public interface IServiceType
+    {
+        string AppName { get; }
+    }
+}

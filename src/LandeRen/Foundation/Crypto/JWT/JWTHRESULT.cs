@@ -88,6 +88,7 @@ namespace LandeRen.Foundation.Crypto.JWT
             // The final argument to buildHResult is passed as true for every JWT code.
             hResult = buildHResult(FACILITY, (ushort)result, true);
             this.message = message;
+            this.name = message;
         }
 
         public override int ErrorCode
@@ -110,7 +111,6 @@ namespace LandeRen.Foundation.Crypto.JWT
         {
             get
             {
-                // name is never assigned here, so this returns null unless the base type sets it.
                 return name;
             }
         }

@@ -47,7 +47,7 @@ namespace LandeRen.Foundation.Crypto.JWT {
                     var skidExtension = new X509SubjectKeyIdentifierExtension(request.PublicKey, false);
                     request.CertificateExtensions.Add(skidExtension);
 
-                    var certificate = request.CreateSelfSigned(notBefore, notAfter);
+                    var certificate = request.Create(ca.Certificate, notBefore, notAfter, serial).CopyWithPrivateKey(rsa);
 
                     pke.Certificate = certificate;
 

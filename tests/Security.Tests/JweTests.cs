@@ -17,7 +17,7 @@ namespace LandeRen.Foundation.Security.Tests
         public JweTests(Stores stores)
         {
             this.stores = stores;
-            secrets = stores.Folder("mpk=" + Stores.MasterKey("MPK.01"));
+            secrets = stores.SecretFolder();
         }
 
         private JWTLib Validator(JWTIdentity issuers, JWTIdentity subjects, JWTIdentity audiences)
@@ -63,7 +63,7 @@ namespace LandeRen.Foundation.Security.Tests
         public void Validate_RefusesExpiredNoneAndForeignTokens()
         {
             using (var lib = Stores.Lib(issuer, secrets))
-            using (var other = Stores.Lib(issuer, stores.Folder("mpk=" + Stores.MasterKey("MPK.01"))))
+            using (var other = Stores.Lib(issuer, stores.SecretFolder()))
             {
                 Stores.Fails(JWTHRESULT.EXPIRED_JWT_EXCEPTION, () => lib.Validate<JWTClaims>(lib.JweToken(new JWTClaims(), issuer, -100)));
                 string none = Jose.JWT.Encode(new JWTClaims().CreateCommon(issuer, issuer, issuer, 60), null, Jose.JwsAlgorithm.none);

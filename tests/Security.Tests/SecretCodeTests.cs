@@ -18,7 +18,7 @@ namespace LandeRen.Foundation.Security.Tests
         [InlineData("totp", 64, "MAK.01")]
         public void SecretCodes_HoldAHexKeyTheMasterAliasAndAKcv(string kind, int hexLength, string alias)
         {
-            using (var lib = Stores.Lib(Stores.Id("issuer"), stores.Folder("mpk=" + Stores.MasterKey("MPK.01"))))
+            using (var lib = Stores.Lib(Stores.Id("issuer"), stores.SecretFolder()))
             {
                 Func<string> make = () => kind == "encryption" ? lib.EncryptionCode(new ServiceId("svc2"))
                     : kind == "activation" ? lib.ActivationCode(new ServiceId("svc2"))

@@ -19,7 +19,7 @@ namespace LandeRen.Foundation.Security.Tests
 
         private JWTLib Server(string trustStore)
         {
-            var lib = Stores.Lib(server, stores.Folder("mpk=" + Stores.MasterKey("MPK.01")), null, trustStore);
+            var lib = Stores.Lib(server, stores.SecretFolder(), null, trustStore);
             lib.KeyStore.SetKeyEntry(server.FQDN, Stores.Issued, null, Stores.Issued.Chain);
             return lib;
         }

@@ -14,7 +14,7 @@ namespace LandeRen.Foundation.Security.Tests
 
         public SmallTokenTests(Stores stores)
         {
-            holder = Stores.Lib(Stores.Id("issuer"), stores.Folder("mpk=" + Stores.MasterKey("MPK.01")));
+            holder = Stores.Lib(Stores.Id("issuer"), stores.SecretFolder());
             audienceLib = Stores.Lib(audience, stores.Folder("mek=" + holder.EncryptionCode(new ServiceId("aud1"))));
         }
 

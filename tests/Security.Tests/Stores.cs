@@ -49,6 +49,12 @@ namespace LandeRen.Foundation.Security.Tests
             return path;
         }
 
+        /// <summary>A secret folder holding a new master key MPK.01.</summary>
+        public string SecretFolder()
+        {
+            return Folder("mpk=" + MasterKey("MPK.01"));
+        }
+
         /// <summary>A trust-store folder holding the root certificate.</summary>
         public string TrustStore()
         {

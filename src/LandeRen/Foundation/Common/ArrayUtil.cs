@@ -4,10 +4,7 @@ namespace LandeRen.Foundation.Common
     {
         public static void FillArray(byte[] array, byte value)
         {
-            for (int i = 0; i < array.Length; i++)
-            {
-                array[i] = value;
-            }
+            System.Array.Fill(array, value);
         }
     }
 }

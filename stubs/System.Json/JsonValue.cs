@@ -1,6 +1,7 @@
 // Stand-in for the System.Json package, which no registry here serves. It holds only what
-// JWTClaims.AudienceList calls (Parse, enumeration, ToString) and hands them on to
-// System.Text.Json. Enumerating anything but a JSON array throws.
+// JWTClaims.AudienceList calls (Parse, enumeration, the cast to string) and hands them on to
+// System.Text.Json. Enumerating anything but a JSON array, or casting anything but a JSON
+// string, throws.
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -35,9 +36,9 @@ namespace System.Json
             return GetEnumerator();
         }
 
-        public override string ToString()
+        public static explicit operator string(JsonValue value)
         {
-            return element.ToString();
+            return value.element.GetString();
         }
     }
 }

@@ -59,6 +59,20 @@ namespace LandeRen.Foundation.Security.Tests
             }
         }
 
+        [Theory]
+        [InlineData("iss")]
+        [InlineData("sub")]
+        [InlineData("aud")]
+        public void Validate_RefusesANameThatOnlyContainsAnAuthorizedOne(string claim)
+        {
+            using (var lib = Stores.Lib(claim == "iss" ? Stores.Id("xissuer") : issuer, secrets))
+            using (var validator = Validator(issuer, subject, audience))
+            {
+                string token = lib.JweToken(new JWTClaims(), claim == "aud" ? Stores.Id("xaudience") : audience, claim == "sub" ? Stores.Id("xsubject", "user1") : subject);
+                Stores.Fails(JWTHRESULT.JWT_INVALID_CLAIM, () => validator.Validate<JWTClaims>(token));
+            }
+        }
+
         [Fact]
         public void Validate_RefusesExpiredNoneAndForeignTokens()
         {

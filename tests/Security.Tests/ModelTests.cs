@@ -16,9 +16,10 @@ namespace LandeRen.Foundation.Security.Tests
             Assert.Equal("app.t1", service.FQDN);
             Assert.Equal("svc1@app.t1", service.UPN);
             Assert.Equal("app.t1", Stores.Id("app", null).UPN);
-            Assert.Equal(service, Stores.Id("app", "svc2"));
+            Assert.NotEqual(service, Stores.Id("app", "svc2"));
+            Assert.Equal(service, Stores.Id("app", null));
             Assert.NotEqual(service, Stores.Id("other"));
-            Assert.Throws<NullReferenceException>(() => JWTIdentity.GetIdentity(service.ServiceType));
+            Assert.Equal("app", JWTIdentity.GetIdentity(service.ServiceType).UPN);
         }
 
         [Fact]
@@ -41,7 +42,7 @@ namespace LandeRen.Foundation.Security.Tests
             Assert.Equal(claims.iat + 45, claims.exp);
 
             var dictionary = claims.ToDictionaryNoNulls();
-            Assert.Equal(new[] { "aud", "AudienceList", "exp", "iat", "iss", "nbf", "sub", "tid" }, dictionary.Keys);
+            Assert.Equal(new[] { "aud", "exp", "iat", "iss", "nbf", "sub", "tid" }, dictionary.Keys);
         }
 
         [Theory]
@@ -59,7 +60,7 @@ namespace LandeRen.Foundation.Security.Tests
         {
             var x5c = new List<string> { "c" };
             var header = new JWTHeader { typ = "jwt", kid = "k", ver = 100, x5c = x5c, edc_act = true }.CreateHeader();
-            Assert.Equal(new[] { "kid", "typ", "ver", "x5c" }, header.Keys);
+            Assert.Equal(new[] { "edc_act", "kid", "typ", "ver", "x5c" }, header.Keys);
             Assert.Same(x5c, header["x5c"]);
         }
 

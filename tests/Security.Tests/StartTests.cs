@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
-using System.Text;
 using System.Threading;
 using LandeRen.Foundation.Crypto.JWT;
 using LandeRen.Foundation.Security.JWT;
@@ -36,6 +35,8 @@ namespace LandeRen.Foundation.Security.Tests
                 Assert.Equal(Stores.Root.Certificate.Thumbprint, lib.KeyStore.GetCertificate("root").Thumbprint);
                 Assert.NotNull(lib.TrustStore.GetCertificate(Stores.Root.Certificate.Thumbprint));
             }
+            using (var tenth = Stores.Lib(Stores.Id("issuer"), stores.Folder("mpk=" + Stores.MasterKey("MPK.10"))))
+                Assert.Equal("MEK.10", tenth.MEK.MasterKeyAlias);
         }
 
         [Fact]
@@ -56,9 +57,11 @@ namespace LandeRen.Foundation.Security.Tests
             string secrets = stores.Folder("mpk1=" + Stores.MasterKey("MPK.01"));
             using (var lib = Stores.Lib(Stores.Id("issuer"), secrets))
             {
-                // One write, as LoadSecret writes: the watcher takes the file in at its first change.
-                using (var file = new FileStream(Path.Combine(secrets, "mpk2"), FileMode.CreateNew))
-                    file.Write(Encoding.ASCII.GetBytes(Stores.MasterKey("MPK.02")));
+                // The watcher first sees the file half-written; the reload after the second write takes it in.
+                string key = Stores.MasterKey("MPK.02");
+                File.WriteAllText(Path.Combine(secrets, "mpk2"), key.Substring(0, 10));
+                Thread.Sleep(500);
+                File.WriteAllText(Path.Combine(secrets, "mpk2"), key);
                 var clock = Stopwatch.StartNew();
                 while (lib.MPK.MasterKeyAlias != "MPK.02" && clock.Elapsed < TimeSpan.FromSeconds(20))
                     Thread.Sleep(50);

@@ -135,7 +135,7 @@ namespace LandeRen.Foundation.Crypto.JWT
             public String Name { get { return name; } }
             public int Version { get { return version; } set { version = value; } }
 
-            private String FormatAlias(int version) { return String.Format("{0}.{1:X02}", name, version); }
+            private String FormatAlias(int version) { return String.Format("{0}.{1:D2}", name, version); }
         }
 
         public class SmallToken
@@ -576,8 +576,12 @@ namespace LandeRen.Foundation.Crypto.JWT
             watcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.LastWrite;
             FileSystemEventHandler onChange = (s, e) =>
             {
-                this.LoadStore(path, loader);
-                this.Config_MPK_MAK();
+                try
+                {
+                    this.LoadStore(path, loader);
+                    this.Config_MPK_MAK();
+                }
+                catch (Exception ex) { traceSource.TraceEvent(TraceEventType.Error, 0, ex.ToString()); }
             };
 
             watcher.EnableRaisingEvents = true;
@@ -1098,7 +1102,7 @@ namespace LandeRen.Foundation.Crypto.JWT
                 audCondition = false;
                 foreach (String claimedAud in claims.AudienceList)
                     ctx.AuthorizedAudience.ToList().ForEach(
-                        (validAud) => { audCondition = audCondition || (claims.aud != null && claims.aud.Contains(validAud.FQDN)); });
+                        (validAud) => { audCondition = audCondition || claimedAud == validAud.FQDN; });
             }
             if (!audCondition)
                 throw new JWTException(JWTHRESULT.JWT_INVALID_CLAIM)
@@ -1112,7 +1116,7 @@ namespace LandeRen.Foundation.Crypto.JWT
             {
                 audCondition = false;
                 ctx.AuthorizedSubject.ToList().ForEach(
-                    (validSub) => { audCondition = audCondition || (claims.sub != null && claims.sub.Contains(validSub.FQDN)); }
+                    (validSub) => { audCondition = audCondition || (claims.sub != null && claims.sub.Substring(claims.sub.LastIndexOf('@') + 1) == validSub.FQDN); }
                 );
                 if (!audCondition)
                     throw new JWTException(JWTHRESULT.JWT_INVALID_CLAIM)
@@ -1128,7 +1132,7 @@ namespace LandeRen.Foundation.Crypto.JWT
             {
                 audCondition = false;
                 ctx.AuthorizedIssuer.ToList().ForEach(
-                    (validIss) => { audCondition = audCondition || (claims.iss != null && claims.iss.Contains(validIss.FQDN)); }
+                    (validIss) => { audCondition = audCondition || (claims.iss != null && claims.iss.Substring(claims.iss.LastIndexOf('@') + 1) == validIss.FQDN); }
                 );
                 if (!audCondition)
                     throw new JWTException(JWTHRESULT.JWT_INVALID_CLAIM)

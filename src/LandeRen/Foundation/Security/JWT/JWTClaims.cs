@@ -56,7 +56,7 @@ namespace LandeRen.Foundation.Security.JWT {
                 {
                     foreach (var item in JsonValue.Parse(aud))
                     {
-                        lst.Add(item.ToString());
+                        lst.Add((string)item);
                     }
                 }
                 catch (System.Exception)
@@ -69,8 +69,8 @@ namespace LandeRen.Foundation.Security.JWT {
 
 
         /// <summary>
-        /// Reflects JWTClaims rather than the runtime type. AudienceList is also a public property
-        /// whose getter never returns null, so it is always added.
+        /// Reflects JWTClaims rather than the runtime type. The computed AudienceList has no setter
+        /// and is left out.
         /// </summary>
         public virtual IDictionary<string, object> ToDictionaryNoNulls()
         {
@@ -80,7 +80,7 @@ namespace LandeRen.Foundation.Security.JWT {
             foreach (PropertyInfo prop in typeof(JWTClaims).GetProperties())
             {
                 var val = prop.GetValue(this);
-                if (val != null)
+                if (val != null && prop.CanWrite)
                 {
                     d.Add(prop.Name, val);
                 }

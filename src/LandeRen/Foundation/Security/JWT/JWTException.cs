@@ -60,7 +60,6 @@ namespace LandeRen.Foundation.Security.JWT
         public override string ToString() {
             // X08 pads the code to eight uppercase hex digits.
             var message = new StringBuilder(GetType().Name + string.Format(" 0x{0:X08} {1} ", errorCode.ErrorCode, errorCode.Name));
-            message.Append(properties);
             if (properties.Count > 0) {
                 message.Append(" { ");
                 properties.ToList().ForEach(pair => message.Append(pair.Key + "=" + (pair.Value == null ? "<null>" : pair.Value.ToString()) + ", "));

@@ -43,6 +43,10 @@ namespace LandeRen.Foundation.Security.JWT {
             {
                 d["enc"] = enc;
             }
+            if (null != this.edc_act)
+            {
+                d["edc_act"] = edc_act;
+            }
             if (null != this.x5c)
             {
                 // The list is added by reference, not copied.

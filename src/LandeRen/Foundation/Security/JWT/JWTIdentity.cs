@@ -42,9 +42,10 @@ namespace LandeRen.Foundation.Security.JWT
         {
             var id = obj as JWTIdentity;
             if (id == null) return false;
-            // Identities are equal when either the FQDN or the UPN matches, so a service-specific
-            // identity equals its tenant-wide identity with the same app and tenant.
-            return FQDN == id.FQDN || UPN == id.UPN;
+            // Identities are equal when the FQDN matches and the UPN too unless one has no service
+            // id, so a service-specific identity equals its tenant-wide identity with the same app
+            // and tenant, but not another service's.
+            return FQDN == id.FQDN && (ServiceId == null || id.ServiceId == null || UPN == id.UPN);
         }
 
         /// <summary>
@@ -64,8 +65,8 @@ namespace LandeRen.Foundation.Security.JWT
                 this.serviceId = serviceId;
                 this.serviceType = serviceType;
                 this.tenantId = tenantId;
-                // serviceType and tenantId must be non-null here, otherwise construction throws.
-                fqdn = serviceType.AppName + "." + tenantId.Value;
+                // serviceType must be non-null here; with no tenant id the FQDN is the app name.
+                fqdn = tenantId == null ? serviceType.AppName : serviceType.AppName + "." + tenantId.Value;
                 // Uses serviceId.Value explicitly rather than relying on string concatenation of
                 // the ServiceId object.
                 upn = serviceId != null ? serviceId.Value + "@" + FQDN : FQDN;
@@ -114,7 +115,7 @@ namespace LandeRen.Foundation.Security.JWT
 
         public static JWTIdentity GetIdentity(IServiceType serviceType)
         {
-            // Passes a null tenant id, which the constructor dereferences when building the FQDN.
+            // Passes a null tenant id, so the FQDN is the app name alone.
             return GetIdentity(serviceType, null, null);
         }
 

@@ -159,25 +159,25 @@ namespace LandeRen.Foundation.Crypto.JWT
             public SmallToken(string smallTokenString)
             {
                 //must have entire structure
-                String[] idk = smallTokenString.Split('.');
-                if (idk.Length != 5) { throw new FoundationException("Incorrect number of parts for small token"); }
+                String[] parts = smallTokenString.Split('.');
+                if (parts.Length != 5) { throw new FoundationException("Incorrect number of parts for small token"); }
 
                 //the master token loc and type are not useful for rebuilding the large token, just
                 //used for app server validation.
-                this.smallTokenSource = (SmallTokenSource)Enum.Parse(typeof(SmallTokenSource), idk[0]);
-                this.smallTokenType = (SmallTokenType)Enum.Parse(typeof(SmallTokenType), idk[1]);
+                this.smallTokenSource = (SmallTokenSource)Enum.Parse(typeof(SmallTokenSource), parts[0]);
+                this.smallTokenType = (SmallTokenType)Enum.Parse(typeof(SmallTokenType), parts[1]);
 
                 //everything else should be in order..no need for the rest of the token.
-                this.jweParts = String.Join(".", idk[2], idk[3], idk[4]);
+                this.jweParts = String.Join(".", parts[2], parts[3], parts[4]);
             }
 
-            public SmallToken(SmallTokenType type, String JweParts)
-                : this(SmallTokenSource.C, type, JweParts) { }
+            public SmallToken(SmallTokenType type, String jweParts)
+                : this(SmallTokenSource.C, type, jweParts) { }
 
-            public SmallToken(SmallTokenSource s, SmallTokenType t, String cryptoparts)
+            public SmallToken(SmallTokenSource source, SmallTokenType type, String cryptoparts)
             {
-                this.smallTokenSource = s;
-                this.smallTokenType = t;
+                this.smallTokenSource = source;
+                this.smallTokenType = type;
 
                 String[] cParts = cryptoparts.Split('.');
 
@@ -357,9 +357,9 @@ namespace LandeRen.Foundation.Crypto.JWT
                 {
                     if (jwtHeader.x5c == null) return null;
                     x5cChain = new X509Certificate2Collection();
-                    foreach (string var in jwtHeader.x5c)
+                    foreach (string encodedCert in jwtHeader.x5c)
                     {
-                        x5cChain.Add(new X509Certificate2(Convert.FromBase64String(var)));
+                        x5cChain.Add(new X509Certificate2(Convert.FromBase64String(encodedCert)));
                     }
                 }
 
@@ -419,10 +419,10 @@ namespace LandeRen.Foundation.Crypto.JWT
                 /**
                  * remove the digits representing the format from the Secret File content.
                  **/
-                int offsetStart = Array.LastIndexOf(rawBytes, Convert.ToByte('-'));
-                int lenKCV = Array.LastIndexOf(rawBytes, Convert.ToByte('-'), offsetStart - 1);
-                byte[] secret = rawBytes.Take(lenKCV).ToArray();
-                String alias = Encoding.ASCII.GetString(rawBytes, lenKCV + 1, offsetStart - lenKCV - 1);
+                int kcvSeparator = Array.LastIndexOf(rawBytes, Convert.ToByte('-'));
+                int aliasSeparator = Array.LastIndexOf(rawBytes, Convert.ToByte('-'), kcvSeparator - 1);
+                byte[] secret = rawBytes.Take(aliasSeparator).ToArray();
+                String alias = Encoding.ASCII.GetString(rawBytes, aliasSeparator + 1, kcvSeparator - aliasSeparator - 1);
 
                 /**
                  * Create the KeyStore entry.
@@ -1007,10 +1007,10 @@ namespace LandeRen.Foundation.Crypto.JWT
 			}
 		}
 
-		public T ValidateSmallToken<T>(String lableKey, SmallToken smallToken) where T : JWTClaims
+		public T ValidateSmallToken<T>(String keyLabel, SmallToken smallToken) where T : JWTClaims
         {
             //get the combined string
-            string fullTkn = this.RebuildTokenFromSmallToken(lableKey,smallToken);
+            string fullTkn = this.RebuildTokenFromSmallToken(keyLabel,smallToken);
 
             //get the header for single-lib implementation for java, we wont need to special-case the type and can use the single validate method.
             JWTHeader jwtHeader = Jose.JWT.Headers<JWTHeader>(fullTkn);
@@ -1096,15 +1096,15 @@ namespace LandeRen.Foundation.Crypto.JWT
              * Testing for audience: one or many of claimed audiences must match
              * one or many of our authorized audiences.
              */
-            Boolean audCondition = true;
+            Boolean matched = true;
             if (claims.aud != null)
             {
-                audCondition = false;
+                matched = false;
                 foreach (String claimedAud in claims.AudienceList)
                     ctx.AuthorizedAudience.ToList().ForEach(
-                        (validAud) => { audCondition = audCondition || claimedAud == validAud.FQDN; });
+                        (validAud) => { matched = matched || claimedAud == validAud.FQDN; });
             }
-            if (!audCondition)
+            if (!matched)
                 throw new JWTException(JWTHRESULT.JWT_INVALID_CLAIM)
                     .Set("aud", claims.aud);
 
@@ -1114,11 +1114,11 @@ namespace LandeRen.Foundation.Crypto.JWT
              */
             if (ctx.AuthorizedSubject != null && ctx.AuthorizedSubject.Count > 0)
             {
-                audCondition = false;
+                matched = false;
                 ctx.AuthorizedSubject.ToList().ForEach(
-                    (validSub) => { audCondition = audCondition || (claims.sub != null && claims.sub.Substring(claims.sub.LastIndexOf('@') + 1) == validSub.FQDN); }
+                    (validSub) => { matched = matched || (claims.sub != null && claims.sub.Substring(claims.sub.LastIndexOf('@') + 1) == validSub.FQDN); }
                 );
-                if (!audCondition)
+                if (!matched)
                     throw new JWTException(JWTHRESULT.JWT_INVALID_CLAIM)
                         .Set("sub", claims.sub);
             }
@@ -1130,11 +1130,11 @@ namespace LandeRen.Foundation.Crypto.JWT
              */
             if (ctx.AuthorizedIssuer != null && ctx.AuthorizedIssuer.Count > 0)
             {
-                audCondition = false;
+                matched = false;
                 ctx.AuthorizedIssuer.ToList().ForEach(
-                    (validIss) => { audCondition = audCondition || (claims.iss != null && claims.iss.Substring(claims.iss.LastIndexOf('@') + 1) == validIss.FQDN); }
+                    (validIss) => { matched = matched || (claims.iss != null && claims.iss.Substring(claims.iss.LastIndexOf('@') + 1) == validIss.FQDN); }
                 );
-                if (!audCondition)
+                if (!matched)
                     throw new JWTException(JWTHRESULT.JWT_INVALID_CLAIM)
                         .Set("iss", claims.iss);
             }

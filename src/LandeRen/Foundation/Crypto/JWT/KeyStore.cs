@@ -74,10 +74,10 @@ namespace LandeRen.Foundation.Crypto.JWT
         {
             private readonly IDataProtection dp;
 
-            public PasswordProtection(byte[] p, IDataProtection dp)
+            public PasswordProtection(byte[] password, IDataProtection dp)
             {
                 this.dp = dp;
-                this.Password = p;
+                this.Password = password;
             }
 
             private byte[] encryptedPassword;

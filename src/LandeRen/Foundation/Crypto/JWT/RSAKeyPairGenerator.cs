@@ -20,13 +20,13 @@ namespace LandeRen.Foundation.Crypto.JWT {
         /// inside them changes how the name parses.
         /// </summary>
         public KeyStore.PrivateKeyEntry GenerateRSA(int keySize, string cn, string ou, KeyStore.PrivateKeyEntry ca) {
-            var asubject = new X500DistinguishedName($"cn={cn},ou={ou}");
+            var subject = new X500DistinguishedName($"cn={cn},ou={ou}");
             if (ca != null) {
                 var aissuer = new X500DistinguishedName(ca.Certificate.Subject);
             }
 
             using (var rsa = RSA.Create(keySize)) {
-                var request = new CertificateRequest(asubject, rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                var request = new CertificateRequest(subject, rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
                 var serial = new byte[8];
                 using (var provider = new RNGCryptoServiceProvider())
                     provider.GetBytes(serial);

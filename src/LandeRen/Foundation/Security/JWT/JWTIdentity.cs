@@ -119,9 +119,9 @@ namespace LandeRen.Foundation.Security.JWT
             return GetIdentity(serviceType, null, null);
         }
 
-        public static JWTIdentity GetIdentity(IServiceType serviceType, TenantId TenantId)
+        public static JWTIdentity GetIdentity(IServiceType serviceType, TenantId tenantId)
         {
-            return GetIdentity(serviceType, TenantId, null);
+            return GetIdentity(serviceType, tenantId, null);
         }
 
         public static JWTIdentity GetIdentity(IServiceType serviceType, TenantId tenantId, ServiceId serviceId)

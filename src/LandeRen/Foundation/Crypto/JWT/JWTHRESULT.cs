@@ -7,7 +7,7 @@ namespace LandeRen.Foundation.Crypto.JWT
     /// </summary>
     public class JWTHRESULT : HRESULT
     {
-        private static ushort FACILITY = (ushort)0x0001;
+        private static ushort FACILITY = 0x0001;
 
         /// <summary>
         /// Each member's numeric value is its position, which is packed into the HRESULT; insert
@@ -83,7 +83,6 @@ namespace LandeRen.Foundation.Crypto.JWT
         private string name;
 
         public JWTHRESULT(string message, Result result)
-            : base()
         {
             // The final argument to buildHResult is passed as true for every JWT code.
             hResult = buildHResult(FACILITY, (ushort)result, true);

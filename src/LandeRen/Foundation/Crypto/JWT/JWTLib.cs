@@ -12,7 +12,6 @@ using LandeRen.Foundation.Security.DataProtect;
 using System.Diagnostics;
 using System.Collections.Generic;
 using Jose;
-using System.Collections;
 
 namespace LandeRen.Foundation.Crypto.JWT
 {
@@ -26,12 +25,9 @@ namespace LandeRen.Foundation.Crypto.JWT
         public static readonly Int32 HEADER_VERSION = 100;
         public static readonly string RAW = "RAW";
         public static readonly string HmacSHA256 = "HmacSHA256";
-        private static readonly int KCV_LEN = 2;
         private static readonly string MPK_NAME = "MPK";
         private static readonly string MAK_NAME = "MAK";
         private static readonly string MEK_NAME = "MEK";
-
-        private readonly byte[] empty = new byte[0];
 
         /// <summary>
         ///  Internal member variables
@@ -350,8 +346,7 @@ namespace LandeRen.Foundation.Crypto.JWT
                 JWTHeader jwtHeader = Jose.JWT.Headers<JWTHeader>(token);
 
                 /** test for the ver field to see if we're working with modern style token */
-                long? verName = jwtHeader.ver;
-                if (verName == null)
+                if (jwtHeader.ver == null)
                     x5cChain = Jose.JWT.Payload<JWTLegacyClaims>(token).cnf.jwk.x509CertificateChain;
                 else
                 {
@@ -450,7 +445,7 @@ namespace LandeRen.Foundation.Crypto.JWT
             finally
             {
                 if (rawBytes != null)
-                    ArrayUtil.FillArray(rawBytes, (byte)0xCC);
+                    ArrayUtil.FillArray(rawBytes, 0xCC);
             }
         }
 
@@ -503,7 +498,7 @@ namespace LandeRen.Foundation.Crypto.JWT
             finally
             {
                 if (rawBytes != null)
-                    ArrayUtil.FillArray(rawBytes, (Byte)0xCC);
+                    ArrayUtil.FillArray(rawBytes, 0xCC);
             }
         }
 
@@ -702,7 +697,7 @@ namespace LandeRen.Foundation.Crypto.JWT
                 JweCompression.DEF,
                 header.CreateHeader());
 
-            ArrayUtil.FillArray(keyMaterial, (byte)0xCC);
+            ArrayUtil.FillArray(keyMaterial, 0xCC);
 
             return encToken;
         }
@@ -734,7 +729,7 @@ namespace LandeRen.Foundation.Crypto.JWT
                 JweCompression.DEF,
                 header.CreateHeader());
 
-            ArrayUtil.FillArray(keyMaterial, (byte)0xCC);
+            ArrayUtil.FillArray(keyMaterial, 0xCC);
 
             return encToken;
         }
@@ -892,8 +887,8 @@ namespace LandeRen.Foundation.Crypto.JWT
                     JweCompression.DEF,
                     header.CreateHeader());
 
-                ArrayUtil.FillArray(keyMaterial, (byte)0xCC);
-                ArrayUtil.FillArray(newKeyMaterial, (byte)0xCC);
+                ArrayUtil.FillArray(keyMaterial, 0xCC);
+                ArrayUtil.FillArray(newKeyMaterial, 0xCC);
 
                 return encToken;
             }
@@ -997,7 +992,7 @@ namespace LandeRen.Foundation.Crypto.JWT
                     JweCompression.DEF,
                     encHeader.CreateHeader());
 
-                ArrayUtil.FillArray(keyMaterial, (byte)0xCC);
+                ArrayUtil.FillArray(keyMaterial, 0xCC);
 
                 return encToken;
             }
@@ -1040,7 +1035,7 @@ namespace LandeRen.Foundation.Crypto.JWT
             /** If the Type is "none" then the token is rejected. */
             T claims = null;
 
-            if ((jwtHeader.alg).ToLower().Equals("none"))
+            if (jwtHeader.alg.ToLower().Equals("none"))
             {
                 throw new JWTException(JWTHRESULT.NOT_SUPPORTED);
             }
@@ -1059,10 +1054,10 @@ namespace LandeRen.Foundation.Crypto.JWT
                 {
                     String serialized = Jose.JWT.Decode(jwt, rawKey, joseSettings);
                     T claimsSerialized = this.Validate<T>(serialized);
-                    ArrayUtil.FillArray(rawKey, (Byte)0xCC);
+                    ArrayUtil.FillArray(rawKey, 0xCC);
                     return claimsSerialized;
                 }
-                ArrayUtil.FillArray(rawKey, (Byte)0xCC);
+                ArrayUtil.FillArray(rawKey, 0xCC);
 
             }
             else if (Enum.IsDefined(typeof(JwsAlgorithm), jwtHeader.alg.ToUpper()))
@@ -1188,7 +1183,7 @@ namespace LandeRen.Foundation.Crypto.JWT
             byte[] keyMaterial = this.DeriveKey(this.MAK.MasterKeyAlias, Encoding.ASCII.GetBytes(serviceId.Value), duration);
             String hexEncodedKey = BitConverter.ToString(keyMaterial).ToUpper().Replace("-", "");
 
-            ArrayUtil.FillArray(keyMaterial, (Byte)0xCC);
+            ArrayUtil.FillArray(keyMaterial, 0xCC);
             return DeploymentSecretFileUtility.FormatWithKCV(MAK.MasterKeyAlias, hexEncodedKey);
         }
 
@@ -1226,7 +1221,7 @@ namespace LandeRen.Foundation.Crypto.JWT
         {
             try
             {
-                byte[] salt = (useNullSaltProvider ? (JWTSaltProvider) new NullSaltProvider() : this.ctx.SaltProvider).GetSalt(context, 8);
+                byte[] salt = (useNullSaltProvider ? new NullSaltProvider() : this.ctx.SaltProvider).GetSalt(context, 8);
 
                 using (var crypt = new HMACSHA256())
                 {

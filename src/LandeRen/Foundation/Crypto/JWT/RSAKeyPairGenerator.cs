@@ -21,10 +21,6 @@ namespace LandeRen.Foundation.Crypto.JWT {
         /// </summary>
         public KeyStore.PrivateKeyEntry GenerateRSA(int keySize, string cn, string ou, KeyStore.PrivateKeyEntry ca) {
             var subject = new X500DistinguishedName($"cn={cn},ou={ou}");
-            if (ca != null) {
-                var aissuer = new X500DistinguishedName(ca.Certificate.Subject);
-            }
-
             using (var rsa = RSA.Create(keySize)) {
                 var request = new CertificateRequest(subject, rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
                 var serial = new byte[8];
@@ -64,7 +60,6 @@ namespace LandeRen.Foundation.Crypto.JWT {
                     // Five years plus this one gives six, so a root made now expires a year after
                     // an entry made at the same moment.
                     notAfter = notAfter.AddYears(1);
-                    X509SignatureGenerator.CreateForRSA(rsa, RSASignaturePadding.Pkcs1);
 
                     // CA certificate with no path-length limit (the 0 is ignored when the flag is
                     // false), marked critical.
@@ -76,8 +71,6 @@ namespace LandeRen.Foundation.Crypto.JWT {
                     request.CertificateExtensions.Add(skidExtension);
 
                     var certificate = request.CreateSelfSigned(notBefore, notAfter);
-                    
-                    var chainCollection = new X509Certificate2Collection(certificate);
 
                     pke.Key = rsa.ExportParameters(true).D;
                     pke.Certificate = certificate;

@@ -1,5 +1,3 @@
-using LandeRen.Foundation.Security.JWT;
-
 namespace LandeRen.Foundation.Security.JWT
 {
     public interface IJWTValidator
